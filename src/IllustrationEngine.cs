@@ -28,10 +28,10 @@ namespace WebPage {
 		public IllustrationEngine() {
 			AssemblyInfo ai = new AssemblyInfo();
 			RPath = ai.RPath;
-			DPath = RPath+"Database\\";
-			PPath = RPath+"Product\\";
-			OPath = Path.GetFullPath(ai.RPath+"..")+"\\Output\\";
-			CPath = Path.GetFullPath(ai.RPath+"..")+"\\Canvas\\";
+			DPath = RPath+"Database"+Path.DirectorySeparatorChar;
+			PPath = RPath+"Product"+Path.DirectorySeparatorChar;
+			OPath = Path.GetFullPath(ai.RPath+"..")+Path.DirectorySeparatorChar+"Output"+Path.DirectorySeparatorChar;
+			CPath = Path.GetFullPath(ai.RPath+"..")+Path.DirectorySeparatorChar+"Canvas"+Path.DirectorySeparatorChar;
 			EName = RPath+MyErrorLog.DefaultFile;
 			pending_prefix = "Pending";
 			default_state = "IA";
