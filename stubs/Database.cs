@@ -136,22 +136,23 @@ namespace Library {
 
 		private void Execute(string sql, ArrayList values) {
 			using (DbCommand cmd = Command(sql,values)) {
-				cmd.ExecuteNonQuery();
-				cmd.Connection.Close();
+				using (cmd.Connection) {
+					cmd.ExecuteNonQuery();
+				}
 			}
 		}
 
 		private ArrayList Select(string sql, ArrayList values) {
 			ArrayList result = new ArrayList();
 			using (DbCommand cmd = Command(sql,values)) {
-				using (DbDataReader r = cmd.ExecuteReader()) {
+				using (cmd.Connection) {
+					DbDataReader r = cmd.ExecuteReader();
 					while (r.Read()) {
 						object[] row = new object[r.FieldCount];
 						r.GetValues(row);
 						result.Add(row);
 					}
 				}
-				cmd.Connection.Close();
 			}
 			return result;
 		}
@@ -188,12 +189,12 @@ namespace Library {
 			if (alter) {
 				ArrayList have = new ArrayList();
 				using (DbCommand cmd = Command("SELECT * FROM "+t.MyName+" WHERE 1 = 0",new ArrayList())) {
-					using (DbDataReader r = cmd.ExecuteReader()) {
+					using (cmd.Connection) {
+						DbDataReader r = cmd.ExecuteReader();
 						for (int j = 0; j < r.FieldCount; j++) {
 							have.Add(r.GetName(j));
 						}
 					}
-					cmd.Connection.Close();
 				}
 				foreach (TableField f in t.Fields) {
 					if (!Table.Listed(have,f.Name)) {
