@@ -24,11 +24,11 @@ namespace WebPage.Tests {
 			return result;
 		}
 
-		private static IllustrationEngine SetupEmpty() {
+		private static IllustrationEngine SetupEmpty(string init) {
 			if (Directory.Exists(DPath)) {
 				Directory.Delete(DPath,true);
 			}
-			return Setup(Local,string.Empty);
+			return Setup(init,string.Empty);
 		}
 
 		private static Table Client(IllustrationEngine engine, int id, string name) {
@@ -46,10 +46,7 @@ namespace WebPage.Tests {
 				c.Open();
 				new NpgsqlCommand("DROP TABLE IF EXISTS Client",c).ExecuteNonQuery();
 			}
-			if (Directory.Exists(DPath)) {
-				Directory.Delete(DPath,true);
-			}
-			Setup(init,string.Empty);
+			SetupEmpty(init);
 			Assert.Equal(init == Local,File.Exists(DPath+"Test.db"));
 			IllustrationEngine engine = Setup(init,"<Field Name=\"Born\" Type=\"DateTime\"/>");
 			Table record = Client(engine,7,"Gail");
@@ -64,7 +61,7 @@ namespace WebPage.Tests {
 
 		[Fact]
 		public void GetTableCopiesTheDefinition() {
-			IllustrationEngine engine = SetupEmpty();
+			IllustrationEngine engine = SetupEmpty(Local);
 			Table first = engine.GetTable(new Table()," Client ");
 			first.SetData("Name","changed");
 			Assert.Equal("Client",first.MyName);
@@ -75,7 +72,7 @@ namespace WebPage.Tests {
 
 		[Fact]
 		public void RecordsCheckTheCrcAndLog() {
-			IllustrationEngine engine = SetupEmpty();
+			IllustrationEngine engine = SetupEmpty(Local);
 			engine.RecordInsert(Client(engine,1,"Ann"),"page one");
 			engine.RecordInsert(Client(engine,2,"Bob"),null);
 			Table read = Client(engine,1,null);
@@ -108,7 +105,7 @@ namespace WebPage.Tests {
 
 		[Fact]
 		public void QueryAndListLeaveOutDeleted() {
-			IllustrationEngine engine = SetupEmpty();
+			IllustrationEngine engine = SetupEmpty(Local);
 			foreach (string name in new string[] { "Cy", "Al", "Bo", "Di" }) {
 				engine.RecordInsert(Client(engine,name[0],name),null);
 			}
