@@ -239,6 +239,9 @@ namespace WebPage {
 			ArrayList prod_list = new ArrayList();
 			// Covers every product cached so far, including ones loaded by earlier calls, not only
 			// those in Index.XML.
+			if (TheProducts == null) {
+				TheProducts = new ProdProfile();
+			}
 			string[] p_list = TheProducts.ListRecord(string.Empty);
 			foreach (string i in p_list) {
 				string p_root = TheProducts.GetString(i+".Root");
@@ -246,13 +249,12 @@ namespace WebPage {
 				prod_list.Add(new ProdItem(p_root,p_index));
 			}
 			// Sorts products with a bubble sort, ordered by Root and then by Index, both
-			// case-insensitive. Compare returning 1 means "a after b". The string.Compare result
-			// is usually -1, 0 or 1, so a result above 1 would leave the pair unswapped.
+			// case-insensitive. Compare returning a positive value means "a after b".
 			for (int j = prod_list.Count-1; j > 0; j--) {
 				for (int i = 0; i < j; i++) {
 					ProdItem prod_item_a = (ProdItem)prod_list[i];
 					ProdItem prod_item_b = (ProdItem)prod_list[i+1];
-					if (prod_item_a.Compare(prod_item_b) == 1) {
+					if (prod_item_a.Compare(prod_item_b) > 0) {
 						prod_list[i] = prod_item_b;
 						prod_list[i+1] = prod_item_a;
 					}
@@ -655,17 +657,18 @@ namespace WebPage {
 		public void EMailOutput(string address_from, string address_to, string the_subject, string the_body, string[] f_name, string smtp_server) {
 			try {
 				// An empty server name leaves SmtpClient to take its host from configuration.
-				SmtpClient smtp_client = new SmtpClient(smtp_server);
-				MailMessage the_message = new MailMessage();
-				the_message.From = new MailAddress(address_from);
-				the_message.To.Add(new MailAddress(address_to));
-				the_message.Subject = the_subject;
-				the_message.IsBodyHtml = true;
-				the_message.Body = the_body;
-				foreach (string fname in f_name) {
-					the_message.Attachments.Add(new Attachment(OPath+fname));
+				using (SmtpClient smtp_client = new SmtpClient(smtp_server))
+				using (MailMessage the_message = new MailMessage()) {
+					the_message.From = new MailAddress(address_from);
+					the_message.To.Add(new MailAddress(address_to));
+					the_message.Subject = the_subject;
+					the_message.IsBodyHtml = true;
+					the_message.Body = the_body;
+					foreach (string fname in f_name) {
+						the_message.Attachments.Add(new Attachment(OPath+fname));
+					}
+					smtp_client.Send(the_message);
 				}
-				smtp_client.Send(the_message);
 			} catch (Exception e) {
 				throw new Exception("WebPage.Illustration - Cannot send e-mail {"+e.Message+"}");
 			}

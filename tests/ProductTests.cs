@@ -67,6 +67,8 @@ namespace WebPage.Tests {
 			Assert.Equal("Product(B),Product(A),Product(C)",Names(new IllustrationEngine().GetProductAll()));
 			Assert.Equal("Acme",engine.LoadProdMarkup("Product/_A.XML").GetString("Product(A).Company"));
 			Assert.Equal("Best",engine.LoadProdResource("ProductTest.NETRes|_B.XML").GetString("Product(B).Company"));
+			File.Delete(PPath+"Index.XML");
+			Assert.Equal(string.Empty,Names(new IllustrationEngine().GetProductAll()));
 		}
 
 		private static string Kept(IllustrationEngine engine, Action<ProdProfile> filter) {
