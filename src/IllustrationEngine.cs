@@ -237,11 +237,11 @@ namespace WebPage {
 				}
 			}
 			ArrayList prod_list = new ArrayList();
-			// Covers every product cached so far, including ones loaded by earlier calls, not only
-			// those in Index.XML.
 			if (TheProducts == null) {
 				TheProducts = new ProdProfile();
 			}
+			// Covers every product cached so far, including ones loaded by earlier calls, not only
+			// those in Index.XML.
 			string[] p_list = TheProducts.ListRecord(string.Empty);
 			foreach (string i in p_list) {
 				string p_root = TheProducts.GetString(i+".Root");
