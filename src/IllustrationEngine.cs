@@ -220,8 +220,7 @@ namespace WebPage {
 			}
 			ProdProfile result = new ProdProfile();
 			foreach (string i in index) {
-				string p_tree = "Product("+i+")";
-				result.ImportRecord(p_tree.ToString(),TheProducts);
+				result.ImportRecord("Product("+i+")",TheProducts);
 			}
 			return result;
 		}
