@@ -771,8 +771,8 @@ namespace WebPage {
 						byte[] buf = new byte[n];
 						fs.Read(buf,0,n);
 						fs.Close();
-						UTF8Encoding uniEncoding = new UTF8Encoding();
-						string text = uniEncoding.GetString(buf,0,n);
+						UTF8Encoding utf8e = new UTF8Encoding();
+						string text = utf8e.GetString(buf,0,n);
 						result = the_table.Clone(false);
 						result.MarkupIn(TableModeMarkup.File,text);
 						TheTableList.Add(result);
