@@ -949,12 +949,9 @@ namespace WebPage {
 			}
 
 			public int Compare(ProdItem that) {
-				int result = 0;
+				int result = string.Compare(TheRoot,that.TheRoot,true);
 				if (result == 0) {
-					result = string.Compare(TheRoot,that.TheRoot,true);
-					if (result == 0) {
-						result = string.Compare(TheIndex,that.TheIndex,true);
-					}
+					result = string.Compare(TheIndex,that.TheIndex,true);
 				}
 				return result;
 			}
