@@ -969,10 +969,10 @@ namespace WebPage {
 						// "|entry" suffix for files inside resource archives.
 						string il_fn = i.Substring(RPath.Length)+"|"+jn;
 						try {
-							ProdProfile tt = new ProdProfile();
+							ProdProfile work_prod = new ProdProfile();
 							ResLoad res_p = new ResLoad();
-							tt.MarkupIn(res_p.LoadString(i+"|"+jn),"Profile");
-							ProductIndex(i_list,il_fn,tt);
+							work_prod.MarkupIn(res_p.LoadString(i+"|"+jn),"Profile");
+							ProductIndex(i_list,il_fn,work_prod);
 						} catch {
 						}
 					}
@@ -982,9 +982,9 @@ namespace WebPage {
 			foreach (string i in r_list) {
 				string il_fn = i.Substring(RPath.Length);
 				try {
-					ProdProfile tt = new ProdProfile();
-					tt.LoadMarkup(i,"Profile");
-					ProductIndex(i_list,il_fn,tt);
+					ProdProfile work_prod = new ProdProfile();
+					work_prod.LoadMarkup(i,"Profile");
+					ProductIndex(i_list,il_fn,work_prod);
 				} catch {
 				}
 			}
